@@ -84,7 +84,7 @@ namespace JalneLor {
         }
         protected override void OnPaint(PaintEventArgs e) {
             base.OnPaint(e); var g = e.Graphics; g.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
-            float d = DeviceDpi / 96f; g.ScaleTransform(d, d);
+            float d = CurrentAutoScaleDimensions.Width / 96f; g.ScaleTransform(d, d);
             using (var pen = new Pen(dark ? Color.FromArgb(51, 51, 51) : Color.FromArgb(180, 180, 180)))
             using (var path = new Drawing2D.GraphicsPath()) { path.AddArc(0, 0, 18, 18, 180, 90); path.AddArc(433, 0, 18, 18, 270, 90); path.AddArc(433, 151, 18, 18, 0, 90); path.AddArc(0, 151, 18, 18, 90, 90); path.CloseFigure(); g.DrawPath(pen, path); }
             g.DrawIcon(captionIcon ?? SystemIcons.Application, new Rectangle(10, 8, 16, 16));
@@ -97,7 +97,7 @@ namespace JalneLor {
         }
         protected override void OnResize(EventArgs e) {
             base.OnResize(e); if (ClientSize.Width < 20 || ClientSize.Height < 20) return;
-            int r = Math.Max(12, (int)(18 * DeviceDpi / 96f)); using (var path = new Drawing2D.GraphicsPath()) { path.AddArc(0, 0, r, r, 180, 90); path.AddArc(Width - r, 0, r, r, 270, 90); path.AddArc(Width - r, Height - r, r, r, 0, 90); path.AddArc(0, Height - r, r, r, 90, 90); path.CloseFigure(); var old = Region; Region = new Region(path); if (old != null) old.Dispose(); }
+            int r = Math.Max(12, (int)(18 * CurrentAutoScaleDimensions.Width / 96f)); using (var path = new Drawing2D.GraphicsPath()) { path.AddArc(0, 0, r, r, 180, 90); path.AddArc(Width - r, 0, r, r, 270, 90); path.AddArc(Width - r, Height - r, r, r, 0, 90); path.AddArc(0, Height - r, r, r, 90, 90); path.CloseFigure(); var old = Region; Region = new Region(path); if (old != null) old.Dispose(); }
         }
         protected override void Dispose(bool disposing) { if (disposing && captionIcon != null) captionIcon.Dispose(); base.Dispose(disposing); }
     }
