@@ -150,7 +150,7 @@ public class LaunchTests {
         using (var service = new BrokerService(releases, Support.FreePort())) {
             Claims c = Installed(service.Url);
             Support.Call("Prepare", Path.Combine(Support.Get<string>("Installed"), "runtime.zip"), c);
-            UpdatesTests.Publish(releases, c, c.Revision + 1);
+            Support.Publish(releases, c, c.Revision + 1);
             Assert.True(Run(c, () => {
                 LiveUpdateForm prompt = null;
                 Support.Until(() => (prompt = Support.Open<LiveUpdateForm>()) != null);

@@ -54,25 +54,10 @@ public class UpdatesTests : IDisposable {
 
     public void Dispose() { service.Dispose(); }
 
-    /// <summary>
-    /// Publishes a release on the stand-in service: a package holding the release's own licence and
-    /// launcher, and the manifest signed by the issuer.
-    /// </summary>
-    public static void Publish(string releases, Claims installed, long revision, string brokerId = null, long? licenceRevision = null, bool otherHash = false) {
-        Claims release = Support.Claims(installed.BrokerId, licenceRevision ?? revision, installed.ServiceUrl);
-        byte[] package = Support.Zip(new Dictionary<string, byte[]> {
-            { "broker.license.json", Encoding.UTF8.GetBytes(Licensing.Sign(release, Support.PrivateKey)) },
-            { "TerminalLauncher.exe", Encoding.UTF8.GetBytes("launcher " + revision) } });
-        var manifest = new ReleaseManifest { BrokerId = brokerId ?? installed.BrokerId, LicenseId = release.LicenseId, Revision = revision, PackageSha256 = Files.Hash(otherHash ? new byte[1] : package) };
-        string folder = Directory.CreateDirectory(Path.Combine(releases, revision.ToString())).FullName;
-        File.WriteAllText(Path.Combine(folder, "manifest.json"), Licensing.SignValue(manifest, Support.PrivateKey));
-        File.WriteAllBytes(Path.Combine(folder, "package.zip"), package);
-    }
-
     [Fact]
     public void NewerReleaseIsDownloadedVerifiedAndMadeActive() {
         Assert.Null(Updates.Cached(updateRoot, installed, Support.PublicKey));
-        Publish(releases, installed, 5);
+        Support.Publish(releases, installed, 5);
         string latest = Updates.Refresh(installation, updateRoot, installed, Support.PublicKey);
         Assert.Equal(Path.Combine(updateRoot, "releases", "5"), latest);
         Assert.Equal("launcher 5", File.ReadAllText(Path.Combine(latest, "TerminalLauncher.exe")));
@@ -83,9 +68,9 @@ public class UpdatesTests : IDisposable {
     [Fact]
     public void ForeignTamperedOrMismatchedReleasesAreRefused_OlderOrEqualGiveNull() {
         var refused = new List<Action> {
-            () => Publish(releases, installed, 5, brokerId: Guid.NewGuid().ToString()),
-            () => Publish(releases, installed, 6, otherHash: true),
-            () => Publish(releases, installed, 7, licenceRevision: 8),
+            () => Support.Publish(releases, installed, 5, brokerId: Guid.NewGuid().ToString()),
+            () => Support.Publish(releases, installed, 6, otherHash: true),
+            () => Support.Publish(releases, installed, 7, licenceRevision: 8),
         };
         foreach (var publish in refused) {
             publish();
@@ -95,7 +80,7 @@ public class UpdatesTests : IDisposable {
         foreach (long revision in new long[] { 1, 2 }) {
             Directory.Delete(releases, true);
             Directory.CreateDirectory(releases);
-            Publish(releases, installed, revision);
+            Support.Publish(releases, installed, revision);
             Assert.Null(Updates.Refresh(installation, updateRoot, installed, Support.PublicKey));
         }
     }

@@ -92,4 +92,19 @@ static class Support {
             return m.ToArray();
         }
     }
+
+    /// <summary>
+    /// Publishes a release on the stand-in service: a package holding the release's own licence and
+    /// launcher, and the manifest signed by the issuer.
+    /// </summary>
+    public static void Publish(string releases, Claims installed, long revision, string brokerId = null, long? licenceRevision = null, bool otherHash = false) {
+        Claims release = Claims(installed.BrokerId, licenceRevision ?? revision, installed.ServiceUrl);
+        byte[] package = Zip(new Dictionary<string, byte[]> {
+            { "broker.license.json", Encoding.UTF8.GetBytes(Licensing.Sign(release, PrivateKey)) },
+            { "TerminalLauncher.exe", Encoding.UTF8.GetBytes("launcher " + revision) } });
+        var manifest = new ReleaseManifest { BrokerId = brokerId ?? installed.BrokerId, LicenseId = release.LicenseId, Revision = revision, PackageSha256 = Files.Hash(otherHash ? new byte[1] : package) };
+        string folder = Directory.CreateDirectory(Path.Combine(releases, revision.ToString())).FullName;
+        File.WriteAllText(Path.Combine(folder, "manifest.json"), Licensing.SignValue(manifest, PrivateKey));
+        File.WriteAllBytes(Path.Combine(folder, "package.zip"), package);
+    }
 }
