@@ -33,7 +33,7 @@ public static class Updates {
  /// </summary>
  public static string Refresh(string installed,string updateRoot,Claims c,string publicKey){
   if(string.IsNullOrEmpty(c.ServiceUrl))return null;
-  string service=Licensing.ValidateServiceUrl(c.ServiceUrl).AbsoluteUri.TrimEnd('/'),license=File.ReadAllText(Path.Combine(installed,"broker.license.json"));
+  string service=c.ServiceUrl.TrimEnd('/'),license=File.ReadAllText(Path.Combine(installed,"broker.license.json"));
   string text=Encoding.UTF8.GetString(Read(Request(service+"/v1/releases/latest",license,"application/json","GET")));
   ReleaseManifest m=Manifest(text,c,publicKey);
   if(m.Revision<=c.Revision)return null;

@@ -14,12 +14,7 @@ static class MT5Terminal {
     static readonly string Record = Path.Combine(Path.GetTempPath(), "win32-stub", Process.GetCurrentProcess().Id.ToString());
     static string log;
 
-    static void SetProp(string name, string value) {
-        string temporary = Path.Combine(Record, "." + name);
-        File.WriteAllText(temporary, value);
-        File.Copy(temporary, Path.Combine(Record, "prop." + name), true);
-        File.Delete(temporary);
-    }
+    static void SetProp(string name, string value) { File.WriteAllText(Path.Combine(Record, "prop." + name), value); }
 
     static void Log(string line) { File.AppendAllText(log, DateTime.UtcNow.ToString("o") + " " + line + "\n"); }
 
