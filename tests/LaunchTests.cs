@@ -69,7 +69,7 @@ public class LaunchTests {
         return Support.Zip(files);
     }
 
-    /// <summary>An installation with runtime.zip, and the workspace prepared as Main does it.</summary>
+    /// <summary>An installation with runtime.zip, its workspace and runtime prepared as Main does it.</summary>
     static Claims Installed(string serviceUrl = null) {
         byte[] runtime = Runtime();
         Claims c = Support.Claims(serviceUrl: serviceUrl);
@@ -86,6 +86,7 @@ public class LaunchTests {
         Support.Set("DataRoot", dataRoot);
         Support.Set("Workspace", workspace);
         Support.Set("UpdateRoot", Path.Combine(workspace, "liveupdate"));
+        Support.Call("Prepare", Path.Combine(installation, "runtime.zip"), c);
         return c;
     }
 
@@ -118,7 +119,6 @@ public class LaunchTests {
     public void PrepareUnpacksTheRuntimeIntoDataRootAndWorkspace_ChangedFileIsRefused() {
         Claims c = Installed();
         string dataRoot = Support.Get<string>("DataRoot"), package = Path.Combine(Support.Get<string>("Installed"), "runtime.zip");
-        Support.Call("Prepare", package, c);
         Assert.True(File.Exists(Path.Combine(dataRoot, Debug, "MT5Terminal.exe")));
         Assert.True(File.Exists(Path.Combine(dataRoot, "python", "pythonw.exe")));
         Assert.True(File.Exists(Path.Combine(dataRoot, Debug, "terminal.ico")));
@@ -133,7 +133,6 @@ public class LaunchTests {
     [Fact]
     public void LaunchShowsTheTerminalWithItsEnvironmentAndStartsTheWorkers() {
         Claims c = Installed();
-        Support.Call("Prepare", Path.Combine(Support.Get<string>("Installed"), "runtime.zip"), c);
         bool restart = Run(c, () => Support.Until(() => Log("terminal.log").Contains("shown 5") && Log("toolbox_feed.log").Contains("toolbox_feed ran")));
         Assert.False(restart);
         Assert.Contains("OBRIREL_BROKER_NAME=" + c.BrokerName, Log("terminal.log"));
@@ -149,8 +148,7 @@ public class LaunchTests {
         string releases = Support.Temp();
         using (var service = new BrokerService(releases, Support.FreePort())) {
             Claims c = Installed(service.Url);
-            Support.Call("Prepare", Path.Combine(Support.Get<string>("Installed"), "runtime.zip"), c);
-            Support.Publish(releases, c, c.Revision + 1);
+                Support.Publish(releases, c, c.Revision + 1);
             Assert.True(Run(c, () => {
                 LiveUpdateForm prompt = null;
                 Support.Until(() => (prompt = Support.Open<LiveUpdateForm>()) != null);
@@ -162,7 +160,6 @@ public class LaunchTests {
         }
 
         Claims own = Installed();
-        Support.Call("Prepare", Path.Combine(Support.Get<string>("Installed"), "runtime.zip"), own);
         Assert.True(Run(own, () => {
             Support.Until(() => Log("terminal.log").Contains("shown"));
             Native.SetProp(TerminalWindow(), "ObriRel.RestartRequested", new IntPtr(1));
