@@ -1,13 +1,9 @@
-#define TERMINAL_LAUNCHER_EMBEDDED
 using System;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Windows.Forms;
 using System.Drawing;
 using Drawing2D = System.Drawing.Drawing2D;
-#if TERMINAL_LAUNCHER_EMBEDDED
-using System.IO.Compression;
-#endif
 
 namespace JalneLor {
     public static class LiveUpdateTheme {
@@ -15,11 +11,11 @@ namespace JalneLor {
         private static extern uint GetPrivateProfileInt(string section, string key, int fallback, string path);
         public static bool IsDark(IntPtr terminal, string workspace) {
             if (terminal != IntPtr.Zero) return Native.GetProp(terminal, "ObriRel.DarkTheme") != IntPtr.Zero;
-            int ColorTheme = (int)(string.IsNullOrEmpty(workspace) ? 1u : GetPrivateProfileInt("Window", "ColorTheme", 1, Path.Combine(workspace, "config", "terminal.ini")));
-            if (ColorTheme != 0) return ColorTheme == 2;
-            using (var Key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize")) {
-                object Value = Key == null ? null : Key.GetValue("AppsUseLightTheme");
-                return Value is int && (int)Value == 0; // dark enabled explicitly
+            int colorTheme = (int)(string.IsNullOrEmpty(workspace) ? 1u : GetPrivateProfileInt("Window", "ColorTheme", 1, Path.Combine(workspace, "config", "terminal.ini")));
+            if (colorTheme != 0) return colorTheme == 2;
+            using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize")) {
+                object value = key == null ? null : key.GetValue("AppsUseLightTheme");
+                return value is int && (int)value == 0; // dark enabled explicitly
             }
         }
     }
@@ -40,8 +36,8 @@ namespace JalneLor {
             }
             protected override void OnPaint(PaintEventArgs e) {
                 var g = e.Graphics; g.Clear(Parent == null ? BackColor : Parent.BackColor); g.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
-                var Border = dark ? Color.FromArgb(this.Focused ? 170 : 130, this.Focused ? 170 : 130, this.Focused ? 170 : 130) : (this.Focused ? Color.FromArgb(0, 120, 215) : Color.FromArgb(150, 150, 150));
-                using (var pen = new Pen(Border)) using (var path = new Drawing2D.GraphicsPath()) {
+                var border = dark ? Color.FromArgb(this.Focused ? 170 : 130, this.Focused ? 170 : 130, this.Focused ? 170 : 130) : (this.Focused ? Color.FromArgb(0, 120, 215) : Color.FromArgb(150, 150, 150));
+                using (var pen = new Pen(border)) using (var path = new Drawing2D.GraphicsPath()) {
                     path.AddArc(0, 0, 6, 6, 180, 90); path.AddArc(Width - 7, 0, 6, 6, 270, 90);
                     path.AddArc(Width - 7, Height - 7, 6, 6, 0, 90); path.AddArc(0, Height - 7, 6, 6, 90, 90); path.CloseFigure();
                     using (var fill = new SolidBrush(BackColor)) g.FillPath(fill, path); g.DrawPath(pen, path);
@@ -70,7 +66,7 @@ namespace JalneLor {
             var help = CaptionButton("?", 366); help.AccessibleName = "LiveUpdate help"; help.Click += delegate { Explain(); };
             var close = CaptionButton("\u00d7", 409); close.AccessibleName = "Later"; close.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
             Label("Updates have been downloaded. Timely terminal updates increase its\nperformance reliability and convenience!", 65, 55, 374, 31, ForeColor);
-            var learn = dark ? Color.FromArgb(0, 160, 255) : Color.FromArgb(0, 102, 204); var more = new LinkLabel { Text = "Read more about LiveUpdate...", Location = new Point(65, 87), Size = new Size(340, 17), LinkColor = learn, ActiveLinkColor = dark ? Color.FromArgb(80, 190, 255) : Color.FromArgb(0, 80, 160), VisitedLinkColor = learn, LinkBehavior = LinkBehavior.NeverUnderline, TabIndex = 2 };
+            var linkColor = dark ? Color.FromArgb(0, 160, 255) : Color.FromArgb(0, 102, 204); var more = new LinkLabel { Text = "Read more about LiveUpdate...", Location = new Point(65, 87), Size = new Size(340, 17), LinkColor = linkColor, ActiveLinkColor = dark ? Color.FromArgb(80, 190, 255) : Color.FromArgb(0, 80, 160), VisitedLinkColor = linkColor, LinkBehavior = LinkBehavior.NeverUnderline, TabIndex = 2 };
             more.LinkClicked += delegate { Explain(); }; Controls.Add(more);
             Label("Press 'Restart' to restart the terminal and install the updates.", 65, 108, 374, 18, ForeColor);
             RestartButton = new UpdateButton(true, dark) { Text = "Restart", Bounds = new Rectangle(118, 134, 103, 21), DialogResult = DialogResult.OK, TabIndex = 0 };
