@@ -62,8 +62,8 @@ public static class LauncherProgram {
        }
        try {
        int installAt=Array.IndexOf(args,"--installation-root");
-       string installParent=installAt>=0&&installAt+1<args.Length?args[installAt+1]:null;
-       InstallOrigin=TerminalWorkspace.Origin(Installed,DataRoot,c.BrokerId,installParent,publicKey);
+       string installationRoot=installAt>=0&&installAt+1<args.Length?args[installAt+1]:null;
+       InstallOrigin=TerminalWorkspace.Origin(Installed,DataRoot,c.BrokerId,installationRoot,publicKey);
        Workspace=TerminalWorkspace.PathFor(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),InstallOrigin,c.BrokerId);
        // The workspace is resolved to its physical path before anything uses it. The prefix tests
        // in Prepare compare against this resolved path, so an entry under a junction is still seen
@@ -203,13 +203,13 @@ public static class LauncherProgram {
       enabled=true;
      }
      string optionsPath=Path.Combine(Installed,"install-options.json");
-     if(File.Exists(optionsPath)) { var installed=Files.Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(optionsPath));object proxy; if(installed.TryGetValue("Proxy",out proxy)&&!string.IsNullOrEmpty(proxy as string)) {terminalEnvironment["HTTPS_PROXY"]=(string)proxy;terminalEnvironment["HTTP_PROXY"]=(string)proxy;terminalEnvironment["https_proxy"]=(string)proxy;terminalEnvironment["http_proxy"]=(string)proxy;} }
+     if(File.Exists(optionsPath)) { var options=Files.Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(optionsPath));object proxy; if(options.TryGetValue("Proxy",out proxy)&&!string.IsNullOrEmpty(proxy as string)) {terminalEnvironment["HTTPS_PROXY"]=(string)proxy;terminalEnvironment["HTTP_PROXY"]=(string)proxy;terminalEnvironment["https_proxy"]=(string)proxy;terminalEnvironment["http_proxy"]=(string)proxy;} }
      string debug=Path.Combine(DataRoot,"MT5ServerApi SDK","MT5Terminal","Debug");
      Process terminal=Start(Path.Combine(debug,"MT5Terminal.exe"),"",debug,terminalEnvironment);
      bool workersStarted=false;
      bool restart=false;
      try {
-      var terminalStart=DateTime.UtcNow;var deadline=terminalStart.AddSeconds(25);IntPtr window=IntPtr.Zero;
+      var deadline=DateTime.UtcNow.AddSeconds(25);IntPtr window=IntPtr.Zero;
       // There are two stages: up to 25 s for any top-level window, then up to 30 s for the ready
       // property. An exit during either stage ends startup with an error.
       while(DateTime.UtcNow<deadline) { if(terminal.HasExited) throw new InvalidOperationException("The terminal exited during startup.");window=Native.Window(terminal.Id);if(window!=IntPtr.Zero)break;Thread.Sleep(100); }
